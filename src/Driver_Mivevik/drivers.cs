@@ -1,0 +1,12 @@
+namespace GARTEVEX.Drivers
+{
+    public class CMando
+    {
+        public string Codi;
+        public string Tecla;
+        public CMando()
+        {
+
+        }
+    }
+}
