@@ -119,6 +119,15 @@ namespace GARTEVEX.Drivers.Proves
         }
 
         [Fact]
+        public void ElMandoQueTancaLaConnexioSurtDeLesLlistes()
+        {
+            Iniciar();
+            Connectar("C2").Dispose();
+            ArrayList dispositius = new ArrayList();
+            Esperar(() => Connectats().Count == 0 && driver.RetornarInfoDispositiusLogats(ref dispositius) == 0 && dispositius.Count == 0);
+        }
+
+        [Fact]
         public void ReconnexioTancaLaConnexioVella()
         {
             Iniciar();
@@ -128,6 +137,9 @@ namespace GARTEVEX.Drivers.Proves
             Assert.StartsWith("[TP=00|R=Y|", resposta);
             Assert.DoesNotContain("NCOMP", resposta);
             Assert.True(vell.Tancat());
+            Assert.Equal(new ArrayList { "C1" }, Connectats());
+            Assert.Equal(0, driver.EnviarSoMando("C1", "s7"));
+            Assert.Equal("[TP=07|SO=s7]", nou.Llegir());
             Assert.Equal("[TP=00|R=N|MSG=Login error.]", NouMando().Entrar("04", "C1", "dolenta"));
         }
     }

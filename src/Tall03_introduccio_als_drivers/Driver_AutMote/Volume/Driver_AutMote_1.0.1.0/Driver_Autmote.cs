@@ -939,6 +939,7 @@ namespace GARTEVEX.Drivers
                                     lock (this)
                                     {
                                         _socketsMandos.Add((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR), s.soquet);
+                                        s.codiComprador = (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR);
                                         (((CUsuari)_llistaUsers[(string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR)])).numSerieDispositiu = (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_NUMSERIE);
                                         (((CUsuari)_llistaUsers[(string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR)])).versioSoftware = (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_VERSIOSOFTWARE);
                                     }
@@ -1009,6 +1010,7 @@ namespace GARTEVEX.Drivers
                                     lock (this)
                                     {
                                         _socketsMandos.Add((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR), s.soquet);
+                                        s.codiComprador = (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR);
                                     }
                                     enviament = "[TP=00|R=Y";
                                     UnIdioma idioma=_llistaIdiomes.retornaIdioma((((CUsuari)_llistaUsers[(string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR)])).idioma);
