@@ -758,7 +758,7 @@ namespace GARTEVEX.Drivers
             _arrayEnviamentsMulticast.Add("[IPOD-->PC#TP=00]");
             EnviarDadesMulticast();
             System.Threading.Thread.Sleep(2000);
-            LlegirDadesMulticast();
+            while (_socketMulticast.Available > 0) LlegirDadesMulticast();
 
             FiltrarLlistaRebutsMulticast();
             string trama = string.Empty;
