@@ -168,6 +168,7 @@ namespace GARTEVEX.Drivers
                 }
                 if (ret && _parametresComanda.Contains(ClausHashTable.CLAU_TIPUSCOMANDA))
                 {
+                    ret = false;
                     switch (int.Parse((string)_parametresComanda[ClausHashTable.CLAU_TIPUSCOMANDA]))
                     {
                         case (int)TipusComanda.COMANDA_LOGIN:

@@ -51,6 +51,18 @@ namespace GARTEVEX.Drivers.Proves
         }
 
         [Fact]
+        public void UnBotoSenseTeclaNoArribaALaCua()
+        {
+            Iniciar();
+            Mando mando = Connectar("C1");
+            mando.Enviar("[TP=01|NOM=C1][TP=01|NOM=C1|BOTO=02]");
+            mando.Sincronitzar();
+            ArrayList codis = new ArrayList(), tecles = new ArrayList();
+            Assert.Equal(0, driver.RetornaLlistaMandos(ref codis, ref tecles));
+            Assert.Equal(new ArrayList { "02" }, tecles);
+        }
+
+        [Fact]
         public void LlistesDeMandosConnectats()
         {
             Iniciar();

@@ -30,6 +30,14 @@ namespace GARTEVEX.Drivers.Proves
         }
 
         [Fact]
+        public void ComandaRefusaLesTramesSenseElsCampsDelTipus()
+        {
+            Assert.False(new CComanda().omplirComanda("[TP=00|NOM=C1]"));
+            Assert.False(new CComanda().omplirComanda("[TP=01|NOM=C1]"));
+            Assert.False(new CComanda().omplirComanda("[TP=02]"));
+        }
+
+        [Fact]
         public void XifrarIDesxifrarSonInversos()
         {
             string trama = "[TP=03|AVIS=Hola, què tal?]";
