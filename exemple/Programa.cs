@@ -21,7 +21,10 @@ namespace GARTEVEX.Drivers.Exemple
             int codi = driver.Iniciar(ushort.Parse(args[0]), args[1], ushort.Parse(args[2]), args[3]);
             Console.WriteLine("Iniciar: " + codi);
             if (codi != 0)
+            {
+                driver.Parar();
                 return 1;
+            }
             for (int i = 4; i < args.Length; i++)
             {
                 string[] camps = args[i].Split(':');

@@ -1,5 +1,6 @@
 // Les crides de l'amfitrió per engegar, parar i configurar el driver (feines 1 a 6 de jobs.md).
 using System.Collections;
+using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
@@ -25,10 +26,15 @@ namespace GARTEVEX.Drivers.Proves
         }
 
         [Fact]
-        public void IniciarAmbUnaIPMulticastErroniaDona1()
+        public void IniciarAmbUnaIPMulticastErroniaOElPortOcupatDona1()
         {
             Assert.Equal(1, driver.Iniciar(portMandos, "239.255.77.x", portMulticast, "SUBHASTA"));
             Assert.Equal(7, driver.ComprovarConnexioFisica());
+            driver.Parar();
+            TcpListener ocupat = new TcpListener(IPAddress.Any, portMandos);
+            ocupat.Start();
+            try { Assert.Equal(1, driver.Iniciar(portMandos, grup, portMulticast, "SUBHASTA")); }
+            finally { ocupat.Stop(); }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 // Els mandos connectats per TCP: login, botons, llistes i missatges (feines 8 a 12 i 15 a 18 de jobs.md).
 using System.Collections;
+using System.Threading;
 using Xunit;
 
 namespace GARTEVEX.Drivers.Proves
@@ -22,6 +23,11 @@ namespace GARTEVEX.Drivers.Proves
             Assert.StartsWith("[TP=00|R=Y|NCOMP=3|", segon.Entrar("00", "C1", "k"));
             Assert.Equal(0, driver.EnviarSoMando("C1", "s1"));
             Assert.Equal("[TP=07|SO=s1]", segon.Llegir());
+            Assert.Equal("[TP=00|R=N|MSG=ERROR]", NouMando().Entrar("00", "C1", "dolenta"));
+            primer.Dispose();
+            Thread.Sleep(500);
+            Assert.Equal(0, driver.EnviarSoMando("C1", "s2"));
+            Assert.Equal("[TP=07|SO=s2]", segon.Llegir());
         }
 
         [Fact]
@@ -153,6 +159,8 @@ namespace GARTEVEX.Drivers.Proves
             Assert.Equal(0, driver.EnviarSoMando("C1", "s7"));
             Assert.Equal("[TP=07|SO=s7]", nou.Llegir());
             Assert.Equal("[TP=00|R=N|MSG=Login error.]", NouMando().Entrar("04", "C1", "dolenta"));
+            Assert.Equal(0, driver.EnviarSoMando("C1", "s8"));
+            Assert.Equal("[TP=07|SO=s8]", nou.Llegir());
         }
     }
 }

@@ -14,10 +14,9 @@ namespace GARTEVEX.Drivers.Proves
         public void UnServeiAmbElMateixNomDona1()
         {
             Assert.Equal(0, EspaiMandos.Executar(() => primer.Iniciar(15142, grup, portMulticast, "SUBHASTA")));
-            Assert.Equal(0, driver.Iniciar(portMandos, grup, portMulticast, "ALTRA"));
-            driver.Parar();
-            // Un Iniciar refusat no tanca el seu socket multicast: va l'últim.
             Assert.Equal(1, tercer.Iniciar(15143, grup, portMulticast, "SUBHASTA"));
+            tercer.Parar();
+            Assert.Equal(0, driver.Iniciar(portMandos, grup, portMulticast, "ALTRA"));
         }
 
         public override void Dispose()

@@ -100,6 +100,7 @@ namespace GARTEVEX.Drivers
                 if (!EngegarServidorEscoltarMandos(_portMandos))
                 {
                     if (miCodiError == CCodisError.Codi.OK) _inicialitzat = true;
+                    miCodiError = CCodisError.Codi.ERROR_CONNEXIO;
                 }
             }
             else
@@ -288,7 +289,7 @@ namespace GARTEVEX.Drivers
 
             if (_inicialitzat)
             {
-                lock (this)
+                lock (_llistaMandos)
                 {
                     _llistaMandos.Clear();
                 }
@@ -330,7 +331,7 @@ namespace GARTEVEX.Drivers
 
             if (_inicialitzat)
             {
-                lock (this)
+                lock (_llistaMandos)
                 {
                     if (_llistaMandos.Count > 0)
                     {
@@ -644,6 +645,7 @@ namespace GARTEVEX.Drivers
                 else
                 {
                     val = false;
+                    _socketMulticast.Close();
                     _socketMulticast = null;
                 }
             }
@@ -657,10 +659,9 @@ namespace GARTEVEX.Drivers
             {
                 _finalitzar = true;
             }
-            if (_socketMulticast != null) _socketMulticast.Close();
-            _socketMulticast = null;
             if (_threadMulticast != null) _threadMulticast.Join();
             _threadMulticast = null;
+            if (_socketMulticast != null) _socketMulticast.Close();
             _socketMulticast = null;
             _connectatMulticast = false;
         }
@@ -997,7 +998,7 @@ namespace GARTEVEX.Drivers
                             case 4:
                                 lock (this)
                                 {
-                                    if (_socketsMandos.ContainsKey((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR)))
+                                    if (comprovarUsuari((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR), (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_PASSWORD)) == 3)
                                     {
                                         ((Socket)_socketsMandos[(string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR)]).Close();
                                         _socketsMandos.Remove((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR));
@@ -1047,7 +1048,7 @@ namespace GARTEVEX.Drivers
             int val = 0;
             lock (this)
             {
-                if (_socketsMandos.ContainsKey(usuari))
+                if (_socketsMandos.ContainsKey(usuari) && _llistaUsers.ContainsKey(usuari) && ((CUsuari)_llistaUsers[usuari]).password == passwd)
                     val = 3;
                 else
                 {
@@ -1073,7 +1074,11 @@ namespace GARTEVEX.Drivers
                 _socketPpal.BeginAccept(new AsyncCallback(OnClientConnect), null);
             }
             catch (ObjectDisposedException ) {}
-            catch (SocketException ) {}
+            catch (SocketException e)
+            {
+                if (e.SocketErrorCode == SocketError.ConnectionReset || e.SocketErrorCode == SocketError.ConnectionAborted)
+                    _socketPpal.BeginAccept(new AsyncCallback(OnClientConnect), null);
+            }
             catch {}
         }
 
@@ -1112,7 +1117,7 @@ namespace GARTEVEX.Drivers
                 {
                     lock (this)
                     {
-                        _socketsMandos.Remove(s.codiComprador);
+                        if ((Socket)_socketsMandos[s.codiComprador] == s.soquet) _socketsMandos.Remove(s.codiComprador);
                     }
                 }
             }
@@ -1120,7 +1125,7 @@ namespace GARTEVEX.Drivers
             {
                 lock (this)
                 {
-                    _socketsMandos.Remove(s.codiComprador);
+                    if ((Socket)_socketsMandos[s.codiComprador] == s.soquet) _socketsMandos.Remove(s.codiComprador);
                 }
             }
             catch (SocketException ) {
