@@ -178,7 +178,7 @@ namespace GARTEVEX.Drivers
 
             public int RetornarMandosConnectats(ref ArrayList llistaConnectats)
         {
-            int miCodiError = 0;
+            int miCodiError = (int)CCodisError.Codi.OK;
 
             llistaConnectats.Clear();
             if (_inicialitzat)
@@ -201,7 +201,7 @@ namespace GARTEVEX.Drivers
         }
         public int RetornarInfoDispositiusLogats(ref ArrayList llistaDispositius)
         {
-            int miCodiError = 0;
+            int miCodiError = (int)CCodisError.Codi.OK;
 
             llistaDispositius.Clear();
             if (_inicialitzat)
@@ -266,13 +266,13 @@ namespace GARTEVEX.Drivers
                 switch(clau)
                 {
                 	case "00":
-                        _llistaSonsBotons.Add(0,sonsBotons[clau]);
+                        _llistaSonsBotons.Add((int)UnIdioma.clauParaula.ENRERA,sonsBotons[clau]);
                         break;
                     case "01":
-                        _llistaSonsBotons.Add(1,sonsBotons[clau]);
+                        _llistaSonsBotons.Add((int)UnIdioma.clauParaula.COMPRAR,sonsBotons[clau]);
                         break;
                     case "02":
-                        _llistaSonsBotons.Add(2,sonsBotons[clau]);
+                        _llistaSonsBotons.Add((int)UnIdioma.clauParaula.DESCONNECTAT,sonsBotons[clau]);
                         break;
                 	default:
                 	break;
@@ -925,7 +925,7 @@ namespace GARTEVEX.Drivers
                     {
                         switch (int.Parse((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_TIPUSCOMANDA)))
                         {
-                            case 0:
+                            case (int)CComanda.TipusComanda.COMANDA_LOGIN:
                                 int result = comprovarUsuari((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR), (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_PASSWORD));
                                 if (result==0 || result==3)
                                 {
@@ -980,14 +980,14 @@ namespace GARTEVEX.Drivers
                                 }
                                 
                                 break;
-                            case 1:
+                            case (int)CComanda.TipusComanda.COMANDA_COMPRAR:
                                 CMando mando = new CMando();
                                 mando.Codi = (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR);
                                 mando.Tecla = (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_BOTOPREMUT);
                                 lock (_llistaMandos)
                                 { _llistaMandos.Add(mando); }
                                 break;
-                            case 2:
+                            case (int)CComanda.TipusComanda.COMANDA_DESCONNECTAR:
                                 lock (this)
                                 {
                                     _socketsMandos.Remove(comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR));
@@ -995,7 +995,7 @@ namespace GARTEVEX.Drivers
                                 s.soquet.Close();
                                 s = null;
                                 break;
-                            case 4:
+                            case (int)CComanda.TipusComanda.COMANDA_RECONNEXIO:
                                 lock (this)
                                 {
                                     if (comprovarUsuari((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR), (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_PASSWORD)) == 3)
@@ -1004,7 +1004,7 @@ namespace GARTEVEX.Drivers
                                         _socketsMandos.Remove((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR));
                                     }
                                 }
-                                comanda.afegirParametre(CComanda.ClausHashTable.CLAU_TIPUSCOMANDA, string.Format("{0:00}", 0));
+                                comanda.afegirParametre(CComanda.ClausHashTable.CLAU_TIPUSCOMANDA, string.Format("{0:00}", (int)CComanda.TipusComanda.COMANDA_LOGIN));
                                 if (comprovarUsuari((string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_CODICOMPRADOR), (string)comanda.retornarParametre(CComanda.ClausHashTable.CLAU_PASSWORD)) == 0)
                                 {
                                     //Usuari and password correcte
