@@ -78,7 +78,7 @@ namespace GARTEVEX.Drivers
 
         public static string xifrarTrama(string cadena, string clauStr)
         {
-            string ret = "[{" + string.Format("{0:X2}", clauStr) + "}";
+            string ret = "[{" + clauStr + "}";
             int clau = Convert.ToInt32(clauStr, 16);
             int charAnt = clau;
 

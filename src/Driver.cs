@@ -183,12 +183,10 @@ namespace GARTEVEX.Drivers
             llistaConnectats.Clear();
             if (_inicialitzat)
             {
-                string codi;
                 lock (this)
                 {
-                    foreach (string temp in _socketsMandos.Keys)
+                    foreach (string codi in _socketsMandos.Keys)
                     {
-                        codi = temp;
                         llistaConnectats.Add(codi);
                     }
                 }
@@ -206,13 +204,11 @@ namespace GARTEVEX.Drivers
             llistaDispositius.Clear();
             if (_inicialitzat)
             {
-                string codi;
                 Hashtable taulaParametres;
                 lock (this)
                 {
-                    foreach (string temp in _socketsMandos.Keys)
+                    foreach (string codi in _socketsMandos.Keys)
                     {
-                        codi = temp;
                         taulaParametres = new Hashtable();
                         taulaParametres["USER"] = codi;
                         taulaParametres["DEVICE_SN"] = ((CUsuari)_llistaUsers[codi]).numSerieDispositiu;
@@ -622,14 +618,8 @@ namespace GARTEVEX.Drivers
             }
             else
             {
-                int _remotePort;
-                int _localPort;
-
-                _remotePort = _portMulticast;
-                _localPort = _portMulticast;
-
-                _remoteEPMulticast = new IPEndPoint(ipaddress, _remotePort);
-                _socketMulticast = new UdpClient(_localPort);
+                _remoteEPMulticast = new IPEndPoint(ipaddress, port);
+                _socketMulticast = new UdpClient(port);
                 _socketMulticast.JoinMulticastGroup(ipaddress, MULTICAST_TTL);
                 _arrayEnviamentsMulticast = new ArrayList();
                 _arrayRebutsMulticast = new ArrayList();
@@ -765,7 +755,6 @@ namespace GARTEVEX.Drivers
             string trama = string.Empty;
             while (_arrayRebutsMulticast.Count > 0)
             {
-                trama = string.Empty;
                 trama = ((string)_arrayRebutsMulticast[0]);
                 if (trama.Length > 25)
                 {
@@ -795,7 +784,6 @@ namespace GARTEVEX.Drivers
             string trama = string.Empty;
             while (_arrayRebutsMulticast.Count > 0)
             {
-                trama = string.Empty;
                 trama = ((string)_arrayRebutsMulticast[0]);
                 if (trama == "[IPOD-->PC#TP=00]")
                 {
@@ -1102,7 +1090,6 @@ namespace GARTEVEX.Drivers
 
             try
             {
-                iRx = 0;
                 iRx = s.soquet.EndReceive(asyn);
                 if (iRx > 0)
                 {
