@@ -594,10 +594,10 @@ namespace GARTEVEX.Drivers
         {
             string temp = string.Empty;
             char caracter;
-            char[] separadors = missatge.ToCharArray();
-            for (int i = 0; i < separadors.Length; i++)
+            char[] caracters = missatge.ToCharArray();
+            for (int i = 0; i < caracters.Length; i++)
             {
-                caracter = separadors[i];
+                caracter = caracters[i];
                 if (caracter == '€')
                     temp += '\\';
                 else
@@ -658,11 +658,11 @@ namespace GARTEVEX.Drivers
 
         private void ThreadMulticast()
         {
-            bool temp = false;
+            bool finalitzar = false;
 
 
             _connectatMulticast = true;
-            while (!temp)
+            while (!finalitzar)
             {
                 LlegirDadesMulticast();
                 TractarDadesRebudesMulticast();
@@ -670,7 +670,7 @@ namespace GARTEVEX.Drivers
                 Thread.Sleep(TEMPS_ESPERA_THREAD_MULTICAST);
                 lock (this)
                 {
-                    temp = _finalitzar;
+                    finalitzar = _finalitzar;
                 }
             }
             _connectatMulticast = false;
@@ -832,14 +832,14 @@ namespace GARTEVEX.Drivers
             return val;
         }
 
-        private bool EngegarServidorEscoltarMandos(int p)
+        private bool EngegarServidorEscoltarMandos(int port)
         {
             bool val = true;
 
             try
             {
                 _socketPpal = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                IPEndPoint _miIPLocal = new IPEndPoint(IPAddress.Any, p);
+                IPEndPoint _miIPLocal = new IPEndPoint(IPAddress.Any, port);
                 _socketPpal.Bind(_miIPLocal);
                 _socketPpal.Listen(4);
                 _socketPpal.BeginAccept(new AsyncCallback(OnClientConnect), null);
