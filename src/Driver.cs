@@ -581,7 +581,7 @@ namespace GARTEVEX.Drivers
 		
         foreach (IPAddress ip in host.AddressList)
         {
-            if (ip.AddressFamily.ToString() == "InterNetwork")
+            if (ip.AddressFamily == AddressFamily.InterNetwork)
             {
 			    localIP = ip.ToString();
 			    break;
